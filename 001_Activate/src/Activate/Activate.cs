@@ -101,7 +101,8 @@ namespace Activate {
       string code = list[1];
       string PC = list[2];
       string host = list[3] ;
-      var result = new CheckRequest ( code , PC , host);
+      var result = new CheckRequest ( code , PC );
+      result.host = host;
       if (list.Length > 4) {
         result.version = list[4];
       }
