@@ -8,7 +8,14 @@ namespace Client
 {
     public class Client
     {
-        private SerwerConfiguaration _cfg = null; 
+        private static SerwerConfiguaration _cfg = null; 
+
+        // The server that clients made from now on talk to; unset, the production one.
+        public static SerwerConfiguaration Configuration
+        {
+            get { return _cfg; }
+            set { _cfg = value; }
+        }
 
 
         protected TcpClient _connection;
@@ -93,16 +100,16 @@ namespace Client
 
             switch (cres._state)
             {
-                case DBStates.HaveBeedActive:
+                case DBStates.Activated:
                     ar.es = new CodeHaveBeedActivatedBefore();
                     return ar;
-                case DBStates.UNRegistred:
+                case DBStates.Unknown:
                     ar.es = new LicenseExpiredError();
                     return ar;
-                case DBStates.HaveBeedLocked:
+                case DBStates.Updated:
                     ar.es = new CodeHasBeedUpdated();
                     return ar;
-                case DBStates.Registered:
+                case DBStates.Free:
                 {
                     var tl = new CodeExploded(((OperationRequest) cr).code.ToString()).GetTime();
                     if (tl is TimeBoxedLic)
@@ -124,7 +131,7 @@ namespace Client
                     }
                     catch (SocketException s)
                     {
-                        var e = s.ErrorCode;
+                        var e = (int)s.SocketErrorCode;
                         if (e == 10061)
                             throw new ConectionError();
                     }
@@ -145,7 +152,7 @@ namespace Client
 
                     return ar;
                 }
-                case DBStates.HaveBeedReturn:
+                case DBStates.Locked:
                     ar.es = new CodeHasBeedLocked();
                     return ar;
                 default:
@@ -209,7 +216,7 @@ namespace Client
             {
                 
                 CheckResponse cr1 = new CheckResponse();
-                var er = ex.ErrorCode;
+                var er = (int)ex.SocketErrorCode;
                 switch (er)
                 {
                     case 10060:
@@ -281,8 +288,8 @@ namespace Client
              }
             switch (chr._state)
             {
-                case DBStates.HaveBeedActive:
-                    case DBStates.HaveBeedLocked:
+                case DBStates.Activated:
+                    case DBStates.Updated:
                     try
                     {
                         connect();
@@ -291,7 +298,7 @@ namespace Client
                     }
                     catch (SocketException s)
                     {
-                        var e = s.ErrorCode;
+                        var e = (int)s.SocketErrorCode;
                         if (e == 10061)
                             throw new ConectionError();
                     }
@@ -359,8 +366,8 @@ namespace Client
             }
             switch (chr._state)
             {
-                case DBStates.HaveBeedActive:
-                case DBStates.HaveBeedLocked:
+                case DBStates.Activated:
+                case DBStates.Updated:
                     try
                     {
                         connect();
@@ -369,7 +376,7 @@ namespace Client
                     }
                     catch (SocketException s)
                     {
-                        var e = s.ErrorCode;
+                        var e = (int)s.SocketErrorCode;
                         if (e == 10061)
                             throw new ConectionError();
                     }
