@@ -131,8 +131,7 @@ namespace Client
                     }
                     catch (SocketException s)
                     {
-                        var e = (int)s.SocketErrorCode;
-                        if (e == 10061)
+                        if (s.SocketErrorCode == SocketError.ConnectionRefused)
                             throw new ConectionError();
                     }
                     catch (ActivationError er)
@@ -216,13 +215,12 @@ namespace Client
             {
                 
                 CheckResponse cr1 = new CheckResponse();
-                var er = (int)ex.SocketErrorCode;
-                switch (er)
+                switch (ex.SocketErrorCode)
                 {
-                    case 10060:
+                    case SocketError.TimedOut:
                         cr1.es = new ConectionTimeOutError();
                         break;
-                    case 10061:
+                    case SocketError.ConnectionRefused:
                         cr1.es = new ConectionError();
                         break;
                     default:
@@ -298,8 +296,7 @@ namespace Client
                     }
                     catch (SocketException s)
                     {
-                        var e = (int)s.SocketErrorCode;
-                        if (e == 10061)
+                        if (s.SocketErrorCode == SocketError.ConnectionRefused)
                             throw new ConectionError();
                     }
                     catch (ActivationError er)
@@ -376,8 +373,7 @@ namespace Client
                     }
                     catch (SocketException s)
                     {
-                        var e = (int)s.SocketErrorCode;
-                        if (e == 10061)
+                        if (s.SocketErrorCode == SocketError.ConnectionRefused)
                             throw new ConectionError();
                     }
                     catch (ActivationError er)
