@@ -30,7 +30,7 @@ namespace Client
 
         protected void connect()
         {
-            _connection = new System.Net.Sockets.TcpClient(_cfg.Ip, _cfg.Port);
+            _connection = new TcpClient(_cfg.Ip, _cfg.Port);
         }
 
         protected void disconnect()
@@ -66,12 +66,12 @@ namespace Client
                 }
                 else
                 {
-                    var arr = new ActivationResponse();
+                    var failed = new ActivationResponse();
                     if (resp.es != null)
-                        arr.es = resp.es;
+                        failed.es = resp.es;
                     else
-                        arr.es = new DBOperationError();
-                    return arr;
+                        failed.es = new DBOperationError();
+                    return failed;
                 }
             }
             catch (Exception ex)
@@ -125,7 +125,7 @@ namespace Client
                     try
                     {//dodanie ewentualnego uzupelnienia hosta
                         connect();
-                        var a = new ActivationRequest(((OperationRequest) cr).code.ToString(),new PCID().ToString());
+                        var a = new ActivationRequest(cr.code.ToString(), new PCID().ToString());
                         a.host = new HostName().ToString();
                         ar = activate(a);
                     }
@@ -169,10 +169,10 @@ namespace Client
             
         }
 
-        private CheckResponse askForState(CheckRequest ar)
+        private CheckResponse askForState(CheckRequest cr)
         {
             BinaryWriter w = new BinaryWriter(_connection.GetStream());
-            w.Write(ar.ToString());
+            w.Write(cr.ToString());
             try
             {
                 OperationResponse resp = OperationResponseFactory.Create(new BinaryReader(_connection.GetStream()).ReadString());
@@ -184,9 +184,9 @@ namespace Client
                 }
                 else
                 {
-                    var arr = new CheckResponse();
-                    arr.es = resp.es;
-                    return arr;
+                    var failed = new CheckResponse();
+                    failed.es = resp.es;
+                    return failed;
                 }
 
             }
@@ -243,10 +243,10 @@ namespace Client
         base()
         { }
 
-        private LockResponse lockTheCode(LockRequest ar)
+        private LockResponse lockTheCode(LockRequest lr)
         {
             BinaryWriter w = new BinaryWriter(_connection.GetStream());
-            w.Write(ar.ToString());
+            w.Write(lr.ToString());
             try
             {
                 OperationResponse resp = OperationResponseFactory.Create(new BinaryReader(_connection.GetStream()).ReadString());
@@ -258,9 +258,9 @@ namespace Client
                 }
                 else
                 {
-                    var arr = new LockResponse();
-                    arr.es = new DBOperationError();
-                    return arr;
+                    var failed = new LockResponse();
+                    failed.es = new DBOperationError();
+                    return failed;
                 }
 
             }
@@ -335,9 +335,9 @@ namespace Client
                 }
                 else
                 {
-                    var arr = new ReturnResponse();
-                    arr.es = new DBOperationError();
-                    return arr;
+                    var failed = new ReturnResponse();
+                    failed.es = new DBOperationError();
+                    return failed;
                 }
 
             }
