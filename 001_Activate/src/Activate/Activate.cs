@@ -30,25 +30,25 @@ namespace Activate {
       set;
     }
     public override string ToString () {
-      return Hash() + ";" + "Date" + ":" + new Library.TimeStamp( FirstActivation ) + ";STATE" + ":" + LicenseState.ToString () + ";";
+      return Hash() + RESPSEPARATOR + DATELABEL + VALSEPARATOR + new Library.TimeStamp( FirstActivation ) + RESPSEPARATOR + STATELABEL + VALSEPARATOR + LicenseState.ToString () + RESPSEPARATOR;
     }
     public static string Hash () {
       return "Activate";
     }
     public static ActivationResponse Create ( string txt ) {
       System.DateTime firstActivation = default( System.DateTime );
-      string[] responseList = txt.Split ( new char[] {';'} );
-      string[] hashList = responseList[0].Split ( new char[] {':'} );
+      string[] responseList = txt.Split ( RESPSEPARATOR );
+      string[] hashList = responseList[0].Split ( VALSEPARATOR );
       if ( ! hashList[0].Equals( Hash() ) ) {
         return new ActivationResponse ( DBOperationStatus.eNotInitializedYet , States.Unknown );
       }
-      string[] dateList = responseList[1].Split ( new char[] {':'} );
+      string[] dateList = responseList[1].Split ( VALSEPARATOR );
       if ( dateList[0].Equals( DATELABEL ) ) {
-        responseList[1] = responseList[1].Replace ( DATELABEL + ":" , "" );
+        responseList[1] = responseList[1].Replace ( DATELABEL + VALSEPARATOR , "" );
         firstActivation = new Library.TimeStamp ( responseList[1] ).AsDate ();
       }
       States licState = States.Unknown;
-      string[] stList = responseList[2].Split ( new char[] {':'} );
+      string[] stList = responseList[2].Split ( VALSEPARATOR );
       if ( stList[0].Equals( STATELABEL ) ) {
         if ( string.Equals( stList[1] , States.Free.ToString () ) ) {
           licState = States.Free;
@@ -135,11 +135,11 @@ namespace Activate {
     public override string ToString () {
       string rec;
       if ( es == null ) {
-        rec = Hash() + ";";
+        rec = Hash() + RESPSEPARATOR;
         foreach ( string code in Codes ) {
-          rec += ( code + ":" );
+          rec += ( code + VALSEPARATOR );
         }
-        rec = rec.TrimEnd ( ':' );
+        rec = rec.TrimEnd ( VALSEPARATOR );
         return rec;
       }
       rec = new ErrorResponse ( es ).ToString();
@@ -160,7 +160,7 @@ namespace Activate {
   }
   public class LockResponse : OperationResponse {
     public override string ToString () {
-      return Hash() + ";";
+      return Hash() + RESPSEPARATOR;
     }
     public static string Hash () {
       return "Lock";
@@ -412,7 +412,7 @@ namespace Activate {
       return "ERR";
     }
     public override string ToString () {
-      return Hash() + ":" + es.GetType().ToString();
+      return Hash() + VALSEPARATOR + es.GetType().ToString();
     }
   }
   public class CheckResponse : OperationResponse {
@@ -436,9 +436,9 @@ namespace Activate {
       if ( es != null ) {
         throw es;
       }
-      string rec = Hash() + ";" + Label() + ":" + stateTxt;
+      string rec = Hash() + RESPSEPARATOR + Label() + VALSEPARATOR + stateTxt;
       if ( ! _firstActivation.Equals( new System.DateTime() ) ) {
-        rec  = rec + ";" + ActivationDate () + ":" + new Library.TimeStamp ( _firstActivation );
+        rec  = rec + RESPSEPARATOR + ActivationDate () + VALSEPARATOR + new Library.TimeStamp ( _firstActivation );
       }
 
       return rec;
@@ -497,10 +497,10 @@ namespace Activate {
         return new ErrorResponse ( ex );
       }
  
-      string[] responseList = txt.Split ( ';' );
-      string[] hashList = responseList[0].Split ( ':' );
+      string[] responseList = txt.Split ( OperationResponse.RESPSEPARATOR );
+      string[] hashList = responseList[0].Split ( OperationResponse.VALSEPARATOR );
       if ( hashList[0].Equals ( CheckResponse.Hash() ) ) {
-        string[] stateList = responseList[1].Split ( ':' );
+        string[] stateList = responseList[1].Split ( OperationResponse.VALSEPARATOR );
         string stateTxt = stateList[1];
         return new CheckResponse () {
           _state = encodeState ( stateTxt ),
@@ -515,7 +515,7 @@ namespace Activate {
       else if ( hashList[0].Equals ( FindResponse.Hash() ) ) {
         var findRespone = new FindResponse();
         if (responseList.Length > 1 && !string.IsNullOrEmpty(responseList[1])) {
-          var codes = responseList[1].Split(':');
+          var codes = responseList[1].Split(OperationResponse.VALSEPARATOR);
           foreach(string code in codes) {
             findRespone.Codes.Add(code);
           } 
@@ -764,18 +764,18 @@ namespace Activate {
       State = returnState;
     }
     public override string ToString () {
-      return Hash() + ";" + "STATE" + ":" + State.ToString ();
+      return Hash() + RESPSEPARATOR + STATELABEL + VALSEPARATOR + State.ToString ();
     }
     public static string Hash () {
       return "Return";
     }
     public static ReturnResponse Create ( string txt ) {
-      string[] responseList = txt.Split ( new char[] {';'} );
-      string[] hashList = responseList[0].Split ( new char[] {':'} );
+      string[] responseList = txt.Split ( RESPSEPARATOR );
+      string[] hashList = responseList[0].Split ( VALSEPARATOR );
         if ( ! hashList[0].Equals( Hash() ) ) {
           return new ReturnResponse ( DBOperationStatus.eNotInitializedYet );
         }
-      string[] stList = responseList[1].Split ( new char[] {':'} );
+      string[] stList = responseList[1].Split ( VALSEPARATOR );
       ReturnStates returnState = ReturnStates.eNotInitializedYet;
       if ( stList[0].Equals ( STATELABEL ) ) {
         if ( string.Equals( stList[1] , ReturnStates.IsOk.ToString () ) ) {
