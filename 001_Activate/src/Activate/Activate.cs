@@ -236,8 +236,8 @@ namespace Activate {
       if ( valList.Length < 3 ) {
         return new NullRequest ();
       }
-      else if ( valList[0].Equals ( ( new ActivationRequest ( "" , "" , "" , OperationRequest.DEFAULTVERSION ) ).GetHash () ) ) {
-        var result =  new ActivationRequest ( valList[1] , valList[2] , "" , OperationRequest.DEFAULTVERSION);
+      else if ( valList[0].Equals ( ( new ActivationRequest () ).GetHash () ) ) {
+        var result =  new ActivationRequest ( valList[1] , valList[2] );
         if (valList.Length > 3) {
           result.host = valList[3];
         }
@@ -250,7 +250,7 @@ namespace Activate {
         return new LockRequest ( valList[1] , valList[2] );
       }
       else if ( valList[0].Equals ( ( new ReturnRequest () ).GetHash () ) ) {
-        return new ReturnRequest ( valList[1] , valList[2] , "" , OperationRequest.DEFAULTVERSION );
+        return new ReturnRequest ( valList[1] , valList[2] );
       }
       else {
         return new NullRequest ();
@@ -304,10 +304,9 @@ namespace Activate {
       requestNode.AppendChild ( VnNode );
       
       if ( request is ActivationRequest ) {
-        ActivationRequest actRequest = (ActivationRequest)request;
         // host
         System.Xml.XmlNode hostNode = doc.CreateElement ( LabHost () );
-        hostNode.AppendChild ( doc.CreateTextNode ( actRequest.host ) );
+        hostNode.AppendChild ( doc.CreateTextNode ( request.host ) );
         requestNode.AppendChild ( hostNode );
       }
       // saving document
@@ -366,7 +365,7 @@ namespace Activate {
         throw new InvalidOfflineOperationFile ();
       }
 
-      if ( val.Equals( ( new ActivationRequest ( "" , "" , "" , OperationRequest.DEFAULTVERSION ) ).GetHash () ) ) {
+      if ( val.Equals( ( new ActivationRequest () ).GetHash () ) ) {
         return new ActivationRequest ( codeVal , PCVal , hostVal , versionVal );
       }
       else if ( val.Equals( ( new ReturnRequest () ).GetHash() ) ) {
@@ -513,14 +512,14 @@ namespace Activate {
         return ReturnResponse.Create ( txt );
       }
       else if ( hashList[0].Equals ( FindResponse.Hash() ) ) {
-        var findRespone = new FindResponse();
+        var findResponse = new FindResponse();
         if (responseList.Length > 1 && !string.IsNullOrEmpty(responseList[1])) {
           var codes = responseList[1].Split(OperationResponse.VALSEPARATOR);
           foreach(string code in codes) {
-            findRespone.Codes.Add(code);
+            findResponse.Codes.Add(code);
           } 
         }
-        return findRespone;
+        return findResponse;
       }
       else if ( hashList[0].Equals ( LockResponse.Hash() ) ) {
         return new LockResponse();
@@ -712,8 +711,7 @@ namespace Activate {
   }
   public static class OperationResponseAsXML {
     public static void SaveAsXML ( this OperationResponse response , OperationRequest request , string path ) {
-      OperationResponseToXML OORXML = new OperationResponseToXML ( response , request , path );
-      OORXML.SaveAsXML ();
+      new OperationResponseToXML ( response , request , path ).SaveAsXML ();
     }
     
   }

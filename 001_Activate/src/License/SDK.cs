@@ -615,8 +615,7 @@ namespace License {
 
     public static class OperationResponseAsXML {
         public static void SaveAsXML(this OperationResponse response, OperationRequest request, string path) {
-            OperationResponseToXML resp = new OperationResponseToXML(response, request, path);
-            resp.SaveAsXML();
+            new OperationResponseToXML(response, request, path).SaveAsXML();
         }
     }
 
