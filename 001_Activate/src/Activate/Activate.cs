@@ -550,7 +550,7 @@ namespace Activate {
     private OperationRequest _request;
     private System.Xml.XmlDocument doc = new System.Xml.XmlDocument();
     private string _path;
-    private System.Xml.XmlNode RequestNode;
+    private System.Xml.XmlNode RootNode;
     private OperationResponse _response;
     private static string LabResponse () {
       return "Response";
@@ -589,20 +589,20 @@ namespace Activate {
     private void response() {
       System.Xml.XmlNode ResponseNode = doc.CreateElement ( responseLab () );
       ResponseNode.AppendChild ( doc.CreateTextNode ( _response.ToString() ) );
-      RequestNode.AppendChild ( ResponseNode );
+      RootNode.AppendChild ( ResponseNode );
     }
 
     private void status() {      
       System.Xml.XmlNode StatusNode = doc.CreateElement ( statusLab () );
       StatusNode.AppendChild ( doc.CreateTextNode ( _response.status.ToString() ) );
-      RequestNode.AppendChild ( StatusNode );
+      RootNode.AppendChild ( StatusNode );
     }
 
     private void err() {
       System.Xml.XmlNode esNode = doc.CreateElement ( eLab () );
       if ( _response.es != null ) {
         esNode.AppendChild ( doc.CreateTextNode ( _response.es.ToString() ) );
-        RequestNode.AppendChild ( esNode );
+        RootNode.AppendChild ( esNode );
       }
     }
  
@@ -610,16 +610,16 @@ namespace Activate {
       string codeCheckSumm = Library.UI_MD5.GetMD5 ( _request.code.ToString () );
       System.Xml.XmlNode codeHash = doc.CreateElement ( CodeLab() );
       codeHash.AppendChild ( doc.CreateTextNode ( codeCheckSumm ) );
-      RequestNode.AppendChild ( codeHash );
+      RootNode.AppendChild ( codeHash );
 
       string PCCheckSumm = Library.UI_MD5.GetMD5 ( _request.PC );
       System.Xml.XmlNode PCHash = doc.CreateElement ( PCLab() );
       PCHash.AppendChild ( doc.CreateTextNode ( PCCheckSumm ) );
-      RequestNode.AppendChild ( PCHash );
+      RootNode.AppendChild ( PCHash );
       string OpCheckSumm = GetOPHash ( _response.ToString() , _response.status.ToString() );
       System.Xml.XmlNode OpHash = doc.CreateElement ( CheckSummLab() );
       OpHash.AppendChild ( doc.CreateTextNode ( OpCheckSumm ) );
-      RequestNode.AppendChild ( OpHash );
+      RootNode.AppendChild ( OpHash );
     }
 
     private static  string GetOPHash ( string response , string status ) {
@@ -633,8 +633,8 @@ namespace Activate {
     public void header () {
       System.Xml.XmlNode dec = doc.CreateXmlDeclaration ( "1.0" , "UTF-8" , null );
       doc.AppendChild ( dec );
-      RequestNode = doc.CreateElement ( LabResponse () );
-      doc.AppendChild ( RequestNode );
+      RootNode = doc.CreateElement ( LabResponse () );
+      doc.AppendChild ( RootNode );
     }
 
     public static OperationResponse Read ( string path ) {

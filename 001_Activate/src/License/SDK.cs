@@ -463,7 +463,7 @@ namespace License {
     public class OperationResponseToXML {
         private OperationRequest _request;
         private string _path;
-        private XmlNode RequestNode;
+        private XmlNode RootNode;
         private OperationResponse _response;
 
         private static string LabResponse() { return "Response"; }
@@ -494,20 +494,20 @@ namespace License {
         private void response() {
             XmlNode responseNode = doc.CreateElement(responseLab());
             responseNode.AppendChild(doc.CreateTextNode(_response.ToString()));
-            RequestNode.AppendChild(responseNode);
+            RootNode.AppendChild(responseNode);
         }
 
         private void status() {
             XmlNode statusNode = doc.CreateElement(statusLab());
             statusNode.AppendChild(doc.CreateTextNode(_response.status.ToString()));
-            RequestNode.AppendChild(statusNode);
+            RootNode.AppendChild(statusNode);
         }
 
         private void err() {
             XmlNode esNode = doc.CreateElement(eLab());
             if (_response.es != null) {
                 esNode.AppendChild(doc.CreateTextNode(_response.es.ToString()));
-                RequestNode.AppendChild(esNode);
+                RootNode.AppendChild(esNode);
             }
         }
 
@@ -515,17 +515,17 @@ namespace License {
             string _codeHashed = Library.UI_MD5.GetMD5(_request.code.ToString());
             XmlNode Codenode = doc.CreateElement(CodeLab());
             Codenode.AppendChild(doc.CreateTextNode(_codeHashed));
-            RequestNode.AppendChild(Codenode);
+            RootNode.AppendChild(Codenode);
 
             string _PCHashed = Library.UI_MD5.GetMD5(_request.PC);
             XmlNode PCNode = doc.CreateElement(PCLab());
             PCNode.AppendChild(doc.CreateTextNode(_PCHashed));
-            RequestNode.AppendChild(PCNode);
+            RootNode.AppendChild(PCNode);
 
             string OpHash = GetOPHash(_response.ToString(), _response.status.ToString());
             XmlNode OpNode = doc.CreateElement(CheckSummLab());
             OpNode.AppendChild(doc.CreateTextNode(OpHash));
-            RequestNode.AppendChild(OpNode);
+            RootNode.AppendChild(OpNode);
         }
 
         private static string GetOPHash(string response, string status) {
@@ -543,8 +543,8 @@ namespace License {
             XmlNode docNode = doc.CreateXmlDeclaration("1.0", "UTF-8", null);
             doc.AppendChild(docNode);
 
-            RequestNode = doc.CreateElement(LabResponse());
-            doc.AppendChild(RequestNode);
+            RootNode = doc.CreateElement(LabResponse());
+            doc.AppendChild(RootNode);
         }
 
         public static OperationResponse Read(string path) {
